@@ -2,7 +2,7 @@ using System;
 using System.IO;
 
 internal static class GamePaths {
-    internal const string Root = @"D:\Velnovo Films Software\Universal Software\Mathmatics game";
+    internal static readonly string Root = Environment.GetEnvironmentVariable("POWERFUL_MATH_ROOT") ?? @"D:\Velnovo Films Software\Universal Software\Mathmatics game";
     internal const string LauncherName = "Powerful Math.exe";
     internal const string GameUrl = "https://game-server.example/";
 

@@ -7,9 +7,9 @@ using System.Windows.Forms;
 
 internal static class GamePaths
 {
-    internal const string Root = @"D:\Velnovo Films Software\Universal Software\Mathmatics game";
+    internal static readonly string Root = Environment.GetEnvironmentVariable("POWERFUL_MATH_ROOT") ?? @"D:\Velnovo Films Software\Universal Software\Mathmatics game";
     internal const string LauncherName = "Powerful Math.exe";
-    internal const string GameUrl = "https://math-game.example/";
+    internal static readonly string GameUrl = Environment.GetEnvironmentVariable("POWERFUL_MATH_URL") ?? "https://math-game.example/";
     internal static string DirectoryAt(string relative)
     {
         string path=Path.GetFullPath(Path.Combine(Root,relative));
