@@ -41,9 +41,11 @@ public class Tests
 
     static int Run(string program, string arguments, string root) {
         var start = new ProcessStartInfo("mono", "\"" + program + "\" " + arguments) { UseShellExecute = false };
-        start.EnvironmentVariables.Remove("POWERFUL_MATH_ROOT");
-        if (root != null) start.EnvironmentVariables["POWERFUL_MATH_ROOT"] = root;
-        start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(root ?? "", "browser");
+        if (root == null) start.EnvironmentVariables.Remove("POWERFUL_MATH_ROOT");
+        else {
+            start.EnvironmentVariables["POWERFUL_MATH_ROOT"] = root;
+            start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(root, "browser");
+        }
         using (var process = Process.Start(start)) {
             process.WaitForExit();
             return process.ExitCode;
