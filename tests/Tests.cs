@@ -24,7 +24,7 @@ public class Tests
     // A fresh game folder; with a browser, a chrome.exe under its "browser" folder that records its arguments.
     static string NewGameFolder(bool browser) {
         string root = Path.Combine(Path.GetTempPath(), "powerful-math-" + Guid.NewGuid().ToString("N"));
-        string chrome = Path.Combine(root, "browser", "Google", "Chrome", "Application", "chrome.exe");
+        string chrome = Browser(root);
         Directory.CreateDirectory(Path.GetDirectoryName(chrome));
         if (browser) {
             File.WriteAllText(chrome, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$0.tmp\" && mv \"$0.tmp\" \"$0.args\"\n");
@@ -33,8 +33,12 @@ public class Tests
         return root;
     }
 
+    static string Browser(string root) {
+        return Path.Combine(root, "browser", "Google", "Chrome", "Application", "chrome.exe");
+    }
+
     static string[] BrowserArguments(string root) {
-        string record = Path.Combine(root, "browser", "Google", "Chrome", "Application", "chrome.exe.args");
+        string record = Browser(root) + ".args";
         for (int tries = 0; tries < 300 && !File.Exists(record); tries++) Thread.Sleep(100);
         return File.ReadAllLines(record);
     }
