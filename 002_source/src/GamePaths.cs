@@ -24,8 +24,8 @@ internal static class GamePaths {
     // Keep Windows temporary files inside D:\.
     internal static string SetTemporaryDirectory() {
         string temporary = DirectoryAt(@"Data\Temp");
-        System.Environment.SetEnvironmentVariable("TEMP", temporary);
-        System.Environment.SetEnvironmentVariable("TMP", temporary);
+        Environment.SetEnvironmentVariable("TEMP", temporary);
+        Environment.SetEnvironmentVariable("TMP", temporary);
         return temporary;
     }
 }

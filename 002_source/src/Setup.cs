@@ -34,7 +34,6 @@ internal static class Setup
         string temp = Path.Combine(
             GamePaths.DirectoryAt(@"Data\Temp"), "launcher-" + Guid.NewGuid().ToString("N") + ".tmp");
         try {
-            string hash;
             using (var resource = Assembly.GetExecutingAssembly().GetManifestResourceStream("GanitGalaxyLauncher")) {
                 if (resource == null)
                     throw new InvalidDataException("सेटअप में लॉन्चर फ़ाइल नहीं मिली। The setup file is missing its launcher.");
@@ -43,7 +42,7 @@ internal static class Setup
                     output.Flush(true);
                 }
             }
-            hash = FileHash(temp);
+            string hash = FileHash(temp);
             if (File.Exists(target) && Matches(target, hash)) return;
             try {
                 if (File.Exists(target)) File.Replace(temp, target, null);
@@ -119,7 +118,7 @@ internal sealed class InstallWindow : Form
     private void UpdateLanguage() {
         bool english = language.SelectedIndex == 1;
         Text = english ? "Powerful Math Setup" : "Powerful Math सेटअप";
-        name.Text = english ? "Powerful Math" : "Powerful Math";
+        name.Text = "Powerful Math";
         subtitle.Text = english
             ? "Classes 1–12 · Free till 31 March 2027"
             : "कक्षा 1–12 · 31 मार्च 2027 तक मुफ़्त";
